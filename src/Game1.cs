@@ -340,7 +340,7 @@ namespace Fluids
             base.OnDeactivated(sender, args);
         }
 
-        protected override void OnExiting(Object sender, System.EventArgs args)
+        protected override void OnExiting(object sender, ExitingEventArgs args)
         {
             mtiks.Instance.Stop();
             base.OnExiting(sender, args);
