@@ -274,6 +274,7 @@ namespace Fluids
             IsTrialMode = Guide.IsTrialMode;
             ShowBuy = false;
             checkMode = true;
+            ISEmailSending = false;
             base.OnActivated(sender, args);
         }
 
@@ -466,8 +467,8 @@ namespace Fluids
 
               }
 
-            // After the email composer is opened, this flag is never cleared in the code shown.
-            // From then on, Update and Draw skip everything, including base.Update.
+            // While the email composer is open, Update and Draw skip everything, including
+            // base.Update. OnActivated clears the flag when the user comes back.
             if (!ISEmailSending)
             {
                 // Debounce timer for toggle buttons. Each toggle sets it to 0.2 s, and a new
@@ -796,9 +797,6 @@ namespace Fluids
                                  if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                                  {
                                      buttonPressed = 0.2f;
-                                     // Alternate is toggled here as well, before the email
-                                     // composer opens.
-                                     Alternate = !Alternate;
                                      EmailComposeTask emailcomposer = new EmailComposeTask();
                                      emailcomposer.To = "games@studio.example";
                                      emailcomposer.Subject = "Regarding Liquid Physics";
@@ -1046,8 +1044,8 @@ namespace Fluids
         }
 
         /// <summary>
-        /// Uses the same stamp pattern and scaling as ink painting, but subtracts currentColor, so
-        /// the amount removed from each channel depends on the last colour that was selected.
+        /// Uses the same stamp pattern and scaling as ink painting, but subtracts the same amount
+        /// from every channel, so ink of every colour is removed.
         /// </summary>
         private void removeInk(float X, float Y)
         {
@@ -1059,7 +1057,7 @@ namespace Fluids
                 {
                     float factor = 0.005f * fluid.m_w;
                     float inkFactor = 0.0002f * fluid.m_w;
-                    fluid.RemoveValue(fluid.mp_ink0, i * factor + X, j * factor + Y, inkFactor * currentColor);
+                    fluid.RemoveValue(fluid.mp_ink0, i * factor + X, j * factor + Y, inkFactor * Vector4.One);
                 }
             }
         }
