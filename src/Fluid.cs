@@ -33,6 +33,9 @@ namespace Fluids
 
         private Vector4[] mp_ink1;
 
+        // Game1 hands a new Fluid to the worker thread before it calls Init.
+        private volatile bool m_ready;
+
         public Fluid(Game game)
         {
         }
@@ -51,6 +54,7 @@ namespace Fluids
             mp_ink0 = new Vector4[w * h];
             mp_ink1 = new Vector4[w * h];
             Reset();
+            m_ready = true;
         }
 
         /// <summary>
@@ -69,7 +73,7 @@ namespace Fluids
 
         public void Update(float dt)
         {
-            if (!update)
+            if (!update || !m_ready)
             {
                 return;
             }
