@@ -97,8 +97,11 @@ namespace Fluids
                 for (int x = 0; x < m_w; x++)
                 {
                     int i = x + y * m_w;
-                    mp_xv1[i] = Sample(mp_xv0, x - mp_xv0[i] * scale, y - mp_yv0[i] * scale);
-                    mp_yv1[i] = Sample(mp_yv0, x - mp_xv0[i] * scale, y - mp_yv0[i] * scale);
+                    int i00, i10, i01, i11;
+                    float fx, fy;
+                    Corners(x - mp_xv0[i] * scale, y - mp_yv0[i] * scale, out i00, out i10, out i01, out i11, out fx, out fy);
+                    mp_xv1[i] = Bilinear(mp_xv0, i00, i10, i01, i11, fx, fy);
+                    mp_yv1[i] = Bilinear(mp_yv0, i00, i10, i01, i11, fx, fy);
                 }
             }
             Swap(ref mp_xv0, ref mp_xv1);
@@ -176,8 +179,8 @@ namespace Fluids
         {
             x = MathHelper.Clamp(x, 0, m_w - 1);
             y = MathHelper.Clamp(y, 0, m_h - 1);
-            int x0 = Math.Min((int)x, m_w - 2 < 0 ? 0 : m_w - 2);
-            int y0 = Math.Min((int)y, m_h - 2 < 0 ? 0 : m_h - 2);
+            int x0 = Math.Min((int)x, Math.Max(m_w - 2, 0));
+            int y0 = Math.Min((int)y, Math.Max(m_h - 2, 0));
             fx = x - x0;
             fy = y - y0;
             i00 = x0 + y0 * m_w;
@@ -186,11 +189,8 @@ namespace Fluids
             i11 = i10 - i00 + i01;
         }
 
-        private float Sample(float[] field, float x, float y)
+        private static float Bilinear(float[] field, int i00, int i10, int i01, int i11, float fx, float fy)
         {
-            int i00, i10, i01, i11;
-            float fx, fy;
-            Corners(x, y, out i00, out i10, out i01, out i11, out fx, out fy);
             return MathHelper.Lerp(MathHelper.Lerp(field[i00], field[i10], fx), MathHelper.Lerp(field[i01], field[i11], fx), fy);
         }
 

@@ -20,6 +20,13 @@ namespace Fluids.Tests
             return 42 + 72 * n;
         }
 
+        // The overlay's buttons answer once it has faded in past half.
+        static void OpenOverlay(GameRun run)
+        {
+            run.Click(RightColumn, Cell(4));
+            Assert.True(GameRun.Until(() => run.Get<float>("OverlayAlpha") > 0.5f));
+        }
+
         [Fact]
         public void StartCountsFramesInTheTitleAndEscapeExitsJoiningTheWorker()
         {
@@ -158,8 +165,7 @@ namespace Fluids.Tests
         {
             using (GameRun run = new GameRun())
             {
-                run.Click(RightColumn, Cell(4));
-                Assert.True(GameRun.Until(() => run.Get<float>("OverlayAlpha") > 0.5f));
+                OpenOverlay(run);
                 for (int k = 1; k <= 5; k++)
                 {
                     run.Click(125 + (k - 1) * 70 + 35, 281);
@@ -177,8 +183,7 @@ namespace Fluids.Tests
         {
             using (GameRun run = new GameRun())
             {
-                run.Click(RightColumn, Cell(4));
-                Assert.True(GameRun.Until(() => run.Get<float>("OverlayAlpha") > 0.5f));
+                OpenOverlay(run);
                 run.Click(461, 159);
                 Assert.True(run.Get<bool>("Alternate"));
                 run.Click(461, 159);
@@ -191,8 +196,7 @@ namespace Fluids.Tests
         {
             using (GameRun run = new GameRun())
             {
-                run.Click(RightColumn, Cell(4));
-                Assert.True(GameRun.Until(() => run.Get<float>("OverlayAlpha") > 0.5f));
+                OpenOverlay(run);
                 run.Click(300, 80);
                 Assert.Contains("to games@studio.example, subject Regarding Liquid Physics", run.Console.ToString());
                 Assert.False(run.Get<bool>("Alternate"));
