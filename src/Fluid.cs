@@ -33,9 +33,6 @@ namespace Fluids
 
         private Vector4[] mp_ink1;
 
-        // Game1 hands a new Fluid to the worker thread before it calls Init.
-        private volatile bool m_ready;
-
         public Fluid(Game game)
         {
         }
@@ -54,7 +51,6 @@ namespace Fluids
             mp_ink0 = new Vector4[w * h];
             mp_ink1 = new Vector4[w * h];
             Reset();
-            m_ready = true;
         }
 
         /// <summary>
@@ -73,7 +69,7 @@ namespace Fluids
 
         public void Update(float dt)
         {
-            if (!update || !m_ready)
+            if (!update)
             {
                 return;
             }

@@ -758,23 +758,27 @@ namespace Fluids
                                          // mp_ink0 into tttarray and texInk cell by cell, so all
                                          // three must have the same size. If anything fails, the
                                          // default 40x40 grid is restored. The worker thread keeps
-                                         // updating whichever Fluid object the field refers to.
+                                         // updating whichever Fluid object the field refers to, so
+                                         // a new grid goes into the field only once it is built.
                                          try
                                          {
-                                             fluid = new Fluid(this);
-                                             fluid.Init(sideSize, sideSize);
+                                             Fluid newFluid = new Fluid(this);
+                                             newFluid.Init(sideSize, sideSize);
                                              tttarray = new Color[sideSize * sideSize];
+                                             texInk.Dispose();
                                              texInk = new Texture2D(graphics.GraphicsDevice, sideSize, sideSize, false, SurfaceFormat.Color);
-                                             InitFluid(fluid);
+                                             InitFluid(newFluid);
+                                             fluid = newFluid;
                                          }
                                          catch (Exception)
                                          {
                                              sideSize = 40;
-                                             fluid = new Fluid(this);
-                                             fluid.Init(sideSize, sideSize);
+                                             Fluid newFluid = new Fluid(this);
+                                             newFluid.Init(sideSize, sideSize);
                                              tttarray = new Color[sideSize * sideSize];
                                              texInk = new Texture2D(graphics.GraphicsDevice, sideSize, sideSize, false, SurfaceFormat.Color);
-                                             InitFluid(fluid);
+                                             InitFluid(newFluid);
+                                             fluid = newFluid;
                                          }
                                      }
                                  }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Microsoft.Xna.Framework;
@@ -166,6 +167,18 @@ namespace Fluids.Tests
             using (GameRun run = new GameRun())
             {
                 OpenOverlay(run);
+
+                // The worker steps whatever grid the field holds: it must never see one before Init.
+                bool clicking = true, bare = false;
+                FieldInfo field = typeof(Game1).GetField("fluid", BindingFlags.NonPublic | BindingFlags.Instance);
+                Thread watcher = new Thread(() =>
+                {
+                    while (Volatile.Read(ref clicking))
+                    {
+                        bare |= ((Fluid)field.GetValue(run.Game)).mp_ink0 == null;
+                    }
+                });
+                watcher.Start();
                 for (int k = 1; k <= 5; k++)
                 {
                     run.Click(125 + (k - 1) * 70 + 35, 281);
@@ -173,6 +186,9 @@ namespace Fluids.Tests
                     Assert.Equal(10 + 10 * k, run.Fluid.m_w);
                     Assert.Equal(run.Fluid.mp_ink0.Length, run.Get<Color[]>("tttarray").Length);
                 }
+                Volatile.Write(ref clicking, false);
+                watcher.Join();
+                Assert.False(bare);
                 Thread.Sleep(300);
                 Assert.False(run.Exited(0));
             }
