@@ -221,6 +221,7 @@ namespace Fluids.Tests
                 run.Focus(run.WindowId);
                 run.Key("Escape");
                 Assert.False(run.Get<bool>("ShowOverlay"));
+                Assert.True(GameRun.Until(() => run.Get<float>("OverlayAlpha") == 0));
             }
         }
 
