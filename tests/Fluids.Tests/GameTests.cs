@@ -169,6 +169,8 @@ namespace Fluids.Tests
                 OpenOverlay(run);
 
                 // The worker steps whatever grid the field holds: it must never see one before Init.
+                // The field is read through one FieldInfo rather than run.Fluid, whose lookup on
+                // each read polls too slowly to catch that moment reliably.
                 bool clicking = true, bare = false;
                 FieldInfo field = typeof(Game1).GetField("fluid", BindingFlags.NonPublic | BindingFlags.Instance);
                 Thread watcher = new Thread(() =>
