@@ -33,6 +33,10 @@ namespace Fluids
 
         private Vector4[] mp_ink1;
 
+        // Reset comes from the game's thread while the worker steps. A step swaps its buffers, so
+        // a clear made during one can come back: the worker clears once more before its next step.
+        private volatile bool m_reset;
+
         public Fluid(Game game)
         {
         }
@@ -50,13 +54,19 @@ namespace Fluids
             mp_curl = new float[w * h];
             mp_ink0 = new Vector4[w * h];
             mp_ink1 = new Vector4[w * h];
-            Reset();
+            Clear();
         }
 
         /// <summary>
         /// Still fluid, even pressure, no ink.
         /// </summary>
         public void Reset()
+        {
+            Clear();
+            m_reset = true;
+        }
+
+        private void Clear()
         {
             Array.Clear(mp_xv0, 0, mp_xv0.Length);
             Array.Clear(mp_yv0, 0, mp_yv0.Length);
@@ -69,6 +79,12 @@ namespace Fluids
 
         public void Update(float dt)
         {
+            if (m_reset)
+            {
+                m_reset = false;
+                Clear();
+            }
+
             if (!update)
             {
                 return;

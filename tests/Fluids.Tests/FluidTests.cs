@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Threading;
 using Microsoft.Xna.Framework;
 using Xunit;
 
@@ -87,6 +88,34 @@ namespace Fluids.Tests
             fluid.Reset();
             Assert.All(fluid.mp_ink0, v => Assert.Equal(Vector4.Zero, v));
             Assert.All(fluid.mp_xv0.Concat(fluid.mp_yv0), v => Assert.Equal(0, v));
+        }
+
+        // The game resets from its own thread while the worker steps the grid.
+        [Fact]
+        public void ResetHoldsWhileTheWorkerSteps()
+        {
+            Fluid fluid = MakeTuned(40);
+            bool stop = false;
+            Thread worker = new Thread(() =>
+            {
+                while (!Volatile.Read(ref stop))
+                {
+                    fluid.Update(0.04f);
+                }
+            });
+            worker.Start();
+            int kept = 0;
+            for (int k = 0; k < 100; k++)
+            {
+                Array.Fill(fluid.mp_ink0, Vector4.One);
+                Thread.Sleep(2);
+                fluid.Reset();
+                Thread.Sleep(5);
+                kept += fluid.mp_ink0.Any(v => v != Vector4.Zero) ? 1 : 0;
+            }
+            Volatile.Write(ref stop, true);
+            worker.Join();
+            Assert.Equal(0, kept);
         }
 
         [Fact]
