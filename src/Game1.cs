@@ -245,7 +245,7 @@ namespace Fluids
             fluid = new Fluid(this);
 
             fluid.Init(sideSize, sideSize);
-            tttarray = new Color[sideSize * sideSize];
+            inkColors = new Color[sideSize * sideSize];
             InitFluid(fluid);
 
             fluidUpdateThread = new Thread(new ThreadStart(UpdateFluid));
@@ -755,7 +755,7 @@ namespace Fluids
                                          }
                                          // Changing quality rebuilds the grid, the colour buffer
                                          // and the ink texture together, because Draw copies
-                                         // mp_ink0 into tttarray and texInk cell by cell, so all
+                                         // mp_ink0 into inkColors and texInk cell by cell, so all
                                          // three must have the same size. If anything fails, the
                                          // default 40x40 grid is restored. The worker thread keeps
                                          // updating whichever Fluid object the field refers to, so
@@ -764,7 +764,7 @@ namespace Fluids
                                          {
                                              Fluid newFluid = new Fluid(this);
                                              newFluid.Init(sideSize, sideSize);
-                                             tttarray = new Color[sideSize * sideSize];
+                                             inkColors = new Color[sideSize * sideSize];
                                              texInk.Dispose();
                                              texInk = new Texture2D(graphics.GraphicsDevice, sideSize, sideSize, false, SurfaceFormat.Color);
                                              InitFluid(newFluid);
@@ -775,7 +775,7 @@ namespace Fluids
                                              sideSize = 40;
                                              Fluid newFluid = new Fluid(this);
                                              newFluid.Init(sideSize, sideSize);
-                                             tttarray = new Color[sideSize * sideSize];
+                                             inkColors = new Color[sideSize * sideSize];
                                              texInk = new Texture2D(graphics.GraphicsDevice, sideSize, sideSize, false, SurfaceFormat.Color);
                                              InitFluid(newFluid);
                                              fluid = newFluid;
@@ -886,7 +886,7 @@ namespace Fluids
 
         }
 
-        Color[] tttarray;
+        Color[] inkColors;
         bool Alternate;
 
         /// <summary>
@@ -908,9 +908,9 @@ namespace Fluids
                 // can show a partly updated step.
                 for (int i = 0; i < fluid.mp_ink0.Length; i++)
                 {
-                    tttarray[i] = new Color(fluid.mp_ink0[i]);
+                    inkColors[i] = new Color(fluid.mp_ink0[i]);
                 }
-                texInk.SetData(tttarray);
+                texInk.SetData(inkColors);
 
                 // Glow mode draws additively at full strength. The normal mode uses alpha blending
                 // at 0.7. Either way, four copies of the ink shifted by 6 px in each direction are

@@ -186,7 +186,7 @@ namespace Fluids.Tests
                     run.Click(125 + (k - 1) * 70 + 35, 281);
                     Assert.Equal(k, run.Get<int>("Quality"));
                     Assert.Equal(10 + 10 * k, run.Fluid.m_w);
-                    Assert.Equal(run.Fluid.mp_ink0.Length, run.Get<Color[]>("tttarray").Length);
+                    Assert.Equal(run.Fluid.mp_ink0.Length, run.Get<Color[]>("inkColors").Length);
                 }
                 Volatile.Write(ref clicking, false);
                 watcher.Join();
