@@ -145,13 +145,13 @@ namespace Fluids
 
         int Quality = 3;
 
-        int offset1 = 125;
+        int qualityButtonsX = 125;
 
-        int offset2 = 266;
+        int qualityButtonsY = 266;
 
-        int one = 429;
+        int glowButtonX = 429;
 
-        int two = 127;
+        int glowButtonY = 127;
 
 
         private Thread fluidUpdateThread;
@@ -709,10 +709,10 @@ namespace Fluids
 
                              for (int k = 1; k < 6; k++)
                              {
-                                 // Five quality buttons, each 70x30, start at offset1 and sit side
+                                 // Five quality buttons, each 70x30, start at qualityButtonsX and sit side
                                  // by side. For example, k = 3 covers x from 265 to 335. Draw
                                  // places the selection highlight using the same formula.
-                                 Rectangle rectangleq1 = new Rectangle(offset1 + (k - 1) * 70, offset2, 70, 30);
+                                 Rectangle rectangleq1 = new Rectangle(qualityButtonsX + (k - 1) * 70, qualityButtonsY, 70, 30);
 
                                  if (rectangleq1.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                  {
@@ -783,7 +783,7 @@ namespace Fluids
                                      }
                                  }
                              }
-                             Rectangle rectangleq2 = new Rectangle(one, two, 64, 64);
+                             Rectangle rectangleq2 = new Rectangle(glowButtonX, glowButtonY, 64, 64);
 
                              if (rectangleq2.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                              {
@@ -961,10 +961,10 @@ namespace Fluids
                     spriteBatch.Draw(Overlay, new Rectangle(0, 0, 600, 360), new Color(1f, 1f, 1f, OverlayAlpha));
                     // The source rectangle picks the highlight strip that belongs to the selected
                     // quality level, which runs from 1 to 5.
-                    spriteBatch.Draw(Selection, new Rectangle(offset1 + (Quality - 1) * 70, offset2, 70, 30), new Rectangle((Quality - 1) * 70, 0, 70, 30), new Color(1f, 1f, 1f, OverlayAlpha));
+                    spriteBatch.Draw(Selection, new Rectangle(qualityButtonsX + (Quality - 1) * 70, qualityButtonsY, 70, 30), new Rectangle((Quality - 1) * 70, 0, 70, 30), new Color(1f, 1f, 1f, OverlayAlpha));
                     if (Alternate)
                     {
-                        spriteBatch.Draw(Cross, new Rectangle(one, two, 64, 64), new Color(1, 1, 1, OverlayAlpha));
+                        spriteBatch.Draw(Cross, new Rectangle(glowButtonX, glowButtonY, 64, 64), new Color(1, 1, 1, OverlayAlpha));
                     }
                     spriteBatch.End();
                 }
@@ -975,9 +975,9 @@ namespace Fluids
 
                     string text = "Trial time remaining : " + (int)(MaxTrialTime - Time);
 
-                    Vector2 offset2 = Font.MeasureString(text) / 2f;
+                    Vector2 textOrigin = Font.MeasureString(text) / 2f;
 
-                    spriteBatch.DrawString(Font, text, FontPosition, Color.White, 0f, offset2, 0.7f, SpriteEffects.None, 0.5f);
+                    spriteBatch.DrawString(Font, text, FontPosition, Color.White, 0f, textOrigin, 0.7f, SpriteEffects.None, 0.5f);
                     spriteBatch.End();
                 }
 
