@@ -586,9 +586,9 @@ namespace Fluids
 
                         if (OverlayAlpha < 0.1f)
                         {
-                            Rectangle rectangle1 = new Rectangle(x, y, 80, 80);
+                            Rectangle redButton = new Rectangle(x, y, 80, 80);
 
-                            if (rectangle1.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                            if (redButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                             {
                                 currentColor = new Vector4(1f, 0f, 0f, 1f);
 
@@ -596,9 +596,9 @@ namespace Fluids
 
                             }
 
-                            Rectangle rectangle2 = new Rectangle(x, y + offset, 80, 80);
+                            Rectangle greenButton = new Rectangle(x, y + offset, 80, 80);
 
-                            if (rectangle2.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                            if (greenButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                             {
 
                                 currentColor = new Vector4(0f, 1f, 0f, 1f);
@@ -609,18 +609,18 @@ namespace Fluids
 
                             if (!IsTrialMode)
                             {
-                                Rectangle rectangle3 = new Rectangle(x, y + offset * 2, 80, 80);
+                                Rectangle blueButton = new Rectangle(x, y + offset * 2, 80, 80);
 
-                                if (rectangle3.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                if (blueButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                 {
                                     currentColor = new Vector4(0f, 0f, 1f, 1f);
 
                                     Colour = 2;
                                 }
 
-                                Rectangle rectangle4 = new Rectangle(x, y + offset * 3, 80, 80);
+                                Rectangle yellowButton = new Rectangle(x, y + offset * 3, 80, 80);
 
-                                if (rectangle4.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                if (yellowButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                 {
 
                                     currentColor = new Vector4(1f, 1f, 0f, 1f);
@@ -629,9 +629,9 @@ namespace Fluids
                                     Colour = 3;
                                 }
 
-                                Rectangle rectangle5 = new Rectangle(x, y + offset * 4, 80, 80);
+                                Rectangle magentaButton = new Rectangle(x, y + offset * 4, 80, 80);
 
-                                if (rectangle5.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                if (magentaButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                 {
                                     currentColor = new Vector4(1f, 0f, 1f, 1f);
 
@@ -646,9 +646,9 @@ namespace Fluids
                             {
                                 x = 520;
 
-                                Rectangle rectangle1i = new Rectangle(x, y, 80, 80);
+                                Rectangle resetButton = new Rectangle(x, y, 80, 80);
 
-                                if (rectangle1i.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                if (resetButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                 {
                                     // One-shot actions fire only when the mouse button was up in
                                     // the previous frame and the debounce has expired, so holding
@@ -660,9 +660,9 @@ namespace Fluids
                                     }
                                 }
 
-                                Rectangle rectangle2i = new Rectangle(x, y + offset, 80, 80);
+                                Rectangle eraserButton = new Rectangle(x, y + offset, 80, 80);
 
-                                if (rectangle2i.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                if (eraserButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                 {
 
                                     Colour = 6;
@@ -670,16 +670,16 @@ namespace Fluids
                             }
 
                             x = 520;
-                            Rectangle rectangle3i = new Rectangle(x, y + offset * 2, 80, 80);
+                            Rectangle pushButton = new Rectangle(x, y + offset * 2, 80, 80);
 
-                            if (rectangle3i.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                            if (pushButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                             {
                                 Colour = 7;
                             }
 
-                            Rectangle rectangle4i = new Rectangle(x, y + offset * 3, 80, 80);
+                            Rectangle pauseButton = new Rectangle(x, y + offset * 3, 80, 80);
 
-                            if (rectangle4i.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                            if (pauseButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                             {
                                 if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                                 {
@@ -692,9 +692,9 @@ namespace Fluids
                         // The overlay toggle lies outside the OverlayAlpha check so that it can
                         // also close the overlay while the overlay is showing.
                         x = 520;
-                        Rectangle rectangle5i = new Rectangle(x, y + offset * 4, 80, 80);
+                        Rectangle overlayButton = new Rectangle(x, y + offset * 4, 80, 80);
 
-                        if (rectangle5i.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                        if (overlayButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                         {
                             if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                             {
@@ -712,9 +712,9 @@ namespace Fluids
                                  // Five quality buttons, each 70x30, start at qualityButtonsX and sit side
                                  // by side. For example, k = 3 covers x from 265 to 335. Draw
                                  // places the selection highlight using the same formula.
-                                 Rectangle rectangleq1 = new Rectangle(qualityButtonsX + (k - 1) * 70, qualityButtonsY, 70, 30);
+                                 Rectangle qualityButton = new Rectangle(qualityButtonsX + (k - 1) * 70, qualityButtonsY, 70, 30);
 
-                                 if (rectangleq1.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                                 if (qualityButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                                  {
                                      if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                                      {
@@ -783,9 +783,9 @@ namespace Fluids
                                      }
                                  }
                              }
-                             Rectangle rectangleq2 = new Rectangle(glowButtonX, glowButtonY, 64, 64);
+                             Rectangle glowButton = new Rectangle(glowButtonX, glowButtonY, 64, 64);
 
-                             if (rectangleq2.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                             if (glowButton.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                              {
                                  if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                                  {
@@ -794,9 +794,9 @@ namespace Fluids
                                  }
                              }
 
-                             Rectangle rectangleq3 = new Rectangle(90, 30, 420, 100);
+                             Rectangle feedbackArea = new Rectangle(90, 30, 420, 100);
 
-                             if (rectangleq3.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
+                             if (feedbackArea.Contains(new Point((int)positionTouch.X, (int)positionTouch.Y)))
                              {
                                  if (leftStateOld == ButtonState.Released && buttonPressed < 0f)
                                  {
