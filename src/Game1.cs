@@ -920,24 +920,24 @@ namespace Fluids
                 {
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.Additive, SamplerState.LinearClamp, null, null);
                     BGColor = new Color(1, 1, 1, 0.7f);
-                    spriteBatch.Draw(texInk, new Rectangle(0, 0, 600, 360), new Color(1f, 1f, 1f, 1f));
+                    spriteBatch.Draw(texInk, new Rectangle(0, 0, screenWidth, screenHeight), new Color(1f, 1f, 1f, 1f));
 
                 }
                 else
                 {
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.AlphaBlend, SamplerState.LinearClamp, null, null);
                     BGColor = new Color(1, 1, 1, 0.2f);
-                    spriteBatch.Draw(texInk, new Rectangle(0, 0, 600, 360), new Color(1, 1, 1, 0.7f));
+                    spriteBatch.Draw(texInk, new Rectangle(0, 0, screenWidth, screenHeight), new Color(1, 1, 1, 0.7f));
                 }
-                spriteBatch.Draw(texInk, new Rectangle(6, 0, 600, 360), BGColor);
-                spriteBatch.Draw(texInk, new Rectangle(-6, 0, 600, 360), BGColor);
-                spriteBatch.Draw(texInk, new Rectangle(0, 6, 600, 360), BGColor);
-                spriteBatch.Draw(texInk, new Rectangle(0, -6, 600, 360), BGColor);
+                spriteBatch.Draw(texInk, new Rectangle(6, 0, screenWidth, screenHeight), BGColor);
+                spriteBatch.Draw(texInk, new Rectangle(-6, 0, screenWidth, screenHeight), BGColor);
+                spriteBatch.Draw(texInk, new Rectangle(0, 6, screenWidth, screenHeight), BGColor);
+                spriteBatch.Draw(texInk, new Rectangle(0, -6, screenWidth, screenHeight), BGColor);
 
 
                 if (!ShowBuy)
                 {
-                    spriteBatch.Draw(Icons, new Rectangle(0, 0, 600, 360), new Color(1f, 1f, 1f, 1f));
+                    spriteBatch.Draw(Icons, new Rectangle(0, 0, screenWidth, screenHeight), new Color(1f, 1f, 1f, 1f));
 
 
                     if (IsTrialMode)
@@ -958,7 +958,7 @@ namespace Fluids
                 if (OverlayAlpha > 0f)
                 {
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
-                    spriteBatch.Draw(Overlay, new Rectangle(0, 0, 600, 360), new Color(1f, 1f, 1f, OverlayAlpha));
+                    spriteBatch.Draw(Overlay, new Rectangle(0, 0, screenWidth, screenHeight), new Color(1f, 1f, 1f, OverlayAlpha));
                     // The source rectangle picks the highlight strip that belongs to the selected
                     // quality level, which runs from 1 to 5.
                     spriteBatch.Draw(Selection, new Rectangle(qualityButtonsX + (Quality - 1) * 70, qualityButtonsY, 70, 30), new Rectangle((Quality - 1) * 70, 0, 70, 30), new Color(1f, 1f, 1f, OverlayAlpha));
@@ -984,7 +984,7 @@ namespace Fluids
                 if (ShowBuy)
                 {
                     spriteBatch.Begin(SpriteSortMode.Deferred, BlendState.NonPremultiplied);
-                    spriteBatch.Draw(BuyMe, new Rectangle(0, 0, 600, 360), new Color(1f, 1f, 1f, 1f));
+                    spriteBatch.Draw(BuyMe, new Rectangle(0, 0, screenWidth, screenHeight), new Color(1f, 1f, 1f, 1f));
                     spriteBatch.End();
                 }
                 base.Draw(gameTime);
