@@ -87,9 +87,7 @@ namespace Fluids
         {
             this.frameCounter++;
 
-            string fps = string.Format("{0}", this.frameRate);
-
-            this.game.Window.Title = gameName + "   " + fps + "fps";
+            this.game.Window.Title = Text;
         }
 
     }
