@@ -9,8 +9,9 @@ using Xunit;
 namespace Fluids.Tests
 {
     /// <summary>
-    /// One test a job: Game1 runs under the X display with its content and stand-ins, and is
-    /// driven with the mouse and keys. Cells of the icon columns are 80x80, 72 px apart from y = 2.
+    /// One test for each thing a user does: Game1 runs under the X display with its content and
+    /// stand-ins, and is driven with the mouse and keys. Cells of the icon columns are 80x80, 72 px
+    /// apart from y = 2.
     /// </summary>
     public class GameTests
     {
