@@ -233,8 +233,13 @@ namespace Fluids.Tests
         {
             using (GameRun run = new GameRun())
             {
-                Color[] screen = run.Screen();
-                Assert.Contains(Enumerable.Range(150, 300), x => screen[x + 340 * 600].R > 200);
+                // The countdown is written across y = 340. Frames are read until one shows it: once
+                // in about 25 runs, the first frame read did not.
+                Assert.True(GameRun.Until(() =>
+                {
+                    Color[] screen = run.Screen();
+                    return Enumerable.Range(150, 300).Any(x => screen[x + 340 * 600].R > 200);
+                }));
 
                 run.Drag(150, 180, 10, 2);
                 run.Click(LeftColumn, Cell(2));
